@@ -19,6 +19,9 @@ public sealed class Api
 {
     private readonly HttpClient _http;
 
+    /// <summary>The server this client talks to, as the settings name it.</summary>
+    public Uri BaseAddress => _http.BaseAddress!;
+
     public Api(ClientSettings s)
     {
         _http = new HttpClient

@@ -32,7 +32,7 @@ public static class L
     public static string Category(string value) =>
         !Greek
             ? value
-            : string.Join(", ", value.Split(',', StringSplitOptions.TrimEntries)
+            : string.Join(", ", value.Split(',').Select(p => p.Trim())
                 .Select(p => Categories.FirstOrDefault(c => c.En == p).El ?? p));
 
     /// <summary>

@@ -1,5 +1,3 @@
-using ValsaVo.Desktop.Api;
-
 namespace ValsaVo.Desktop;
 
 public sealed partial class MainForm : Form

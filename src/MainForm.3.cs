@@ -1,5 +1,3 @@
-using ValsaVo.Desktop.Services;
-
 namespace ValsaVo.Desktop;
 
 public sealed partial class MainForm : Form

@@ -18,3 +18,22 @@ public sealed record Contact(
     string Area, string Zip, string Prefecture, string Region,
     bool ErpActive, string GdprDate, string FirstPurchase, string LastPurchase,
     int Purchases, decimal TotalAmount);
+
+/// <summary>A group of contacts; Count is its members, removed ones included.</summary>
+public sealed record Group(long Id, string Name, int Count);
+
+/// <summary>One campaign with its recipient counts; Status is running, done or cancelled.</summary>
+public sealed record Campaign(long Id, string Name, string Created, string Status, int Total, int Sent, int Failed,
+    int Pending, string CreatedBy, string CreatedIp, string Text);
+
+/// <summary>One recipient of a campaign and how its message fared.</summary>
+public sealed record Recipient(string Number, string Name, string Status, string? SentAt, int Attempts, string? Error);
+
+public sealed record CampaignDetail(Campaign Campaign, List<Recipient> Recipients);
+
+/// <summary>
+/// One SMS, received ("in") or sent ("out"). Ver grows with every change, so the client asks only
+/// for what changed after the last version it saw.
+/// </summary>
+public sealed record Message(long Id, long Ver, string Time, string Direction, string Number, string Name, string Text,
+    string Status, long? CampaignId);

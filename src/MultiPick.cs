@@ -31,6 +31,9 @@ public sealed class MultiPick : Control
   Margin = new Padding(3);
  }
 
+ // Mono's Control has no DeviceDpi; the screen's DPI is read from the control's own graphics.
+ int DeviceDpi { get { using var g = CreateGraphics(); return (int)g.DpiX; } }
+
  public int ItemCount => _items.Count;
  /// <summary>
  /// Null means no filter. Otherwise picks are joined by newlines in list order, and any pick not in

@@ -1,0 +1,96 @@
+using System.Reflection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValsaVo.Desktop.Tests;
+
+/// <summary>
+/// A real MainForm on the test's thread: private members reached by reflection, the message loop
+/// pumped until an action ends, and the form's dialogs answered as a user would.
+/// </summary>
+public sealed class Ui : IDisposable
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    private readonly System.Windows.Forms.Timer _answerer = new() { Interval = 50 };
+
+    public MainForm Form { get; }
+    /// <summary>Every message box's text, in order.</summary>
+    public List<string> Messages { get; } = [];
+    /// <summary>What OK/Cancel questions are answered.</summary>
+    public bool Confirm { get; set; } = true;
+    /// <summary>Answers to the text prompts, in order; null cancels one.</summary>
+    public Queue<string?> Answers { get; } = new();
+    /// <summary>The other dialogs the form opened (purchases, campaign detail), read before they are closed.</summary>
+    public List<Form> Dialogs { get; } = [];
+
+    public Ui(string serverUrl, string? apiKey = null)
+    {
+        Form = new MainForm(new Api(new ClientSettings(serverUrl, apiKey)));
+        _answerer.Tick += (_, _) => Answer();
+        _answerer.Start();
+    }
+
+    private void Answer()
+    {
+        foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Visible).ToList())
+        {
+            if (f.GetType().Name == "MessageBoxForm")
+            {
+                Messages.Add((string)f.GetType().GetField("msgbox_text", Any)!.GetValue(f)!);
+                var buttons = (MessageBoxButtons)f.GetType().GetField("msgbox_buttons", Any)!.GetValue(f)!;
+                f.DialogResult = buttons == MessageBoxButtons.OK || Confirm ? DialogResult.OK : DialogResult.Cancel;
+            }
+            else if (f.AcceptButton is not null)
+            {
+                var answer = Answers.Dequeue();
+                if (answer is not null) All<TextBox>(f).First().Text = answer;
+                f.DialogResult = answer is null ? DialogResult.Cancel : DialogResult.OK;
+            }
+            else if (f.Modal)
+            {
+                Dialogs.Add(f);
+                f.Close();
+            }
+        }
+    }
+
+    public static IEnumerable<T> All<T>(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Enumerable.Empty<T>()).Concat(All<T>(c)));
+
+    public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, Any)!.GetValue(Form)!;
+
+    public object? Call(string method, params object?[] args) => typeof(MainForm).GetMethod(method, Any)!.Invoke(Form, args);
+
+    /// <summary>Runs a private async method of the form, as its button would, and waits for it.</summary>
+    public void Do(string method, params object?[] args) => Wait((Task)Call(method, args)!);
+
+    /// <summary>Raises a handler of the form (async void ones included) and pumps until the condition holds.</summary>
+    public void Click(string handler, Func<bool> until, object? sender = null)
+    {
+        Call(handler, sender, EventArgs.Empty);
+        Until(until);
+    }
+
+    public void Wait(Task task)
+    {
+        Until(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
+    }
+
+    public void Until(Func<bool> done, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("The form did not get there in time. Messages: " + string.Join(" | ", Messages));
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    public void Dispose()
+    {
+        _answerer.Dispose();
+        Form.Dispose();
+    }
+}
