@@ -304,21 +304,29 @@ public sealed partial class MainForm : Form
     {
         if (SelectedContacts() is [var c]) { } else { Info(L.T("Select one contact.")); return; }
         var lines = await _api.Purchases(c.Id);
-        using var dialog = new Form
-        {
-            Text = $"{L.T("Purchases")} · {c.Name} ({c.Number})", StartPosition = FormStartPosition.CenterParent,
-            Size = new Size(1000, 480), ShowInTaskbar = false
-        };
         var list = Details("Family", "Sub-family", "Category", "Brand", "Range", "Store", "First", "Last", "Receipts", "Amount €");
         foreach (var p in lines)
             list.Items.Add(new ListViewItem([p.Family, p.Subfamily ?? "", p.Category ?? "", p.Brand ?? "", p.Range ?? "", p.Store,
                 Date(p.FirstDate), Date(p.LastDate), p.Documents.ToString(), p.Amount.ToString("N2")]));
-        var summary = new Label
+        ShowList($"{L.T("Purchases")} · {c.Name} ({c.Number})",
+            L.F("{0} purchases, {1} € in total, first {2}, last {3}", c.Purchases, c.TotalAmount.ToString("N2"), Date(c.FirstPurchase), Date(c.LastPurchase)), list);
+    }
+
+    // A dialog of header lines above a list, closed with Close or Esc.
+    private void ShowList(string title, string header, ListView list)
+    {
+        using var dialog = new Form
         {
-            Dock = DockStyle.Top, Height = 30, TextAlign = ContentAlignment.MiddleLeft,
-            Text = L.F("{0} purchases, {1} € in total, first {2}, last {3}", c.Purchases, c.TotalAmount.ToString("N2"), Date(c.FirstPurchase), Date(c.LastPurchase))
+            Text = title, StartPosition = FormStartPosition.CenterParent, Size = new Size(1000, 480), ShowInTaskbar = false,
+            MinimizeBox = false
         };
-        dialog.Controls.AddRange([list, summary]);
+        var close = Command("Close", (_, _) => dialog.Close());
+        close.DialogResult = DialogResult.Cancel;
+        dialog.CancelButton = close;
+        var top = new Label { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(8), Text = header };
+        var buttons = Row(close);
+        buttons.Dock = DockStyle.Bottom;
+        dialog.Controls.AddRange([list, buttons, top]);
         Theme.Apply(dialog, 96);
         dialog.ShowDialog(this);
     }

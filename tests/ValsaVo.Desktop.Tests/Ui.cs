@@ -21,10 +21,21 @@ public sealed class Ui : IDisposable
     /// <summary>Answers to the text prompts, in order; null cancels one.</summary>
     public Queue<string?> Answers { get; } = new();
     /// <summary>The other dialogs the form opened (purchases, campaign detail), read before they are closed.</summary>
-    public List<Form> Dialogs { get; } = [];
+    public List<Dialog> Dialogs { get; } = [];
 
+    public sealed class Dialog(string title, string[] labels, string[][] rows)
+    {
+        public string Title => title;
+        public string[] Labels => labels;
+        public string[][] Rows => rows;
+    }
+
+    private readonly bool _greek = L.Greek;
+
+    /// <summary>The form is built in English, so that the tests read the table's keys.</summary>
     public Ui(string serverUrl, string? apiKey = null)
     {
+        L.Greek = false;
         Form = new MainForm(new Api(new ClientSettings(serverUrl, apiKey)));
         _answerer.Tick += (_, _) => Answer();
         _answerer.Start();
@@ -48,7 +59,8 @@ public sealed class Ui : IDisposable
             }
             else if (f.Modal)
             {
-                Dialogs.Add(f);
+                Dialogs.Add(new Dialog(f.Text, [.. All<Label>(f).Select(l => l.Text)],
+                    [.. All<ListView>(f).Single().Items.Cast<ListViewItem>().Select(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray())]));
                 f.Close();
             }
         }
@@ -56,6 +68,14 @@ public sealed class Ui : IDisposable
 
     public static IEnumerable<T> All<T>(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Enumerable.Empty<T>()).Concat(All<T>(c)));
+
+    /// <summary>Clicks the form's button with this text, as the user would, and pumps until the condition holds.</summary>
+    public void Press(string text, Func<bool> until)
+    {
+        var button = All<Button>(Form).First(b => b.Text == text);
+        typeof(Control).GetMethod("OnClick", Any)!.Invoke(button, [EventArgs.Empty]);
+        Until(until);
+    }
 
     public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, Any)!.GetValue(Form)!;
 
@@ -77,6 +97,13 @@ public sealed class Ui : IDisposable
         task.GetAwaiter().GetResult();
     }
 
+    /// <summary>Pumps the message loop for a while, for work that leaves nothing to wait on.</summary>
+    public void Pause(int milliseconds)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        Until(() => DateTime.UtcNow > end);
+    }
+
     public void Until(Func<bool> done, int seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
@@ -92,5 +119,6 @@ public sealed class Ui : IDisposable
     {
         _answerer.Dispose();
         Form.Dispose();
+        L.Greek = _greek;
     }
 }
