@@ -70,11 +70,28 @@ public sealed partial class MainForm : Form
     private readonly CheckBox _showSingles = new() { Text = L.T("Show single messages"), AutoSize = true, Margin = new Padding(12, 6, 0, 0) };
     private readonly Dictionary<long, string> _campaignNames = [];
 
+    // Inbox, Outbox and the status line
+    private readonly ListView _inbox = Details("Time", "From", "Name", "Message");
+    private readonly ListView _outbox = Details("Time", "To", "Name", "Message", "Status", "Campaign");
+    // Each message's row, by message id, so that a message whose status changes updates its row.
+    private readonly Dictionary<long, ListViewItem> _messageRows = [];
+    private long _lastVer;
+    private readonly Label _status = new() { Dock = DockStyle.Bottom, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Text = L.T("Starting…") };
+    private readonly System.Windows.Forms.Timer _statusTimer = new() { Interval = 2000 };
+
+    // Log
+    private readonly TextBox _logSearch = new() { Width = 320, PlaceholderText = L.T("user, computer, IP, number, text…") };
+    private readonly ListView _log = Details("Time", "User", "Computer", "IP", "App", "Action", "Details");
+    private List<AuditEntry> _logRows = [];
+
     public MainForm(Api api)
     {
         _api = api;
         _bl = new bl { tm = this };
         Text = "ValsaVo";
+        // Set before the controls are added: Mono sizes a list's header for the font it has when
+        // first shown, and the list on the first tab would otherwise lose its header.
+        Font = Theme.Body;
         Size = new Size(1280, 820);
         StartPosition = FormStartPosition.CenterScreen;
         foreach (var key in new[] { "Inbox", "Outbox", "Send SMS", "Contacts", "Groups", "Campaigns", "Log" })
@@ -82,11 +99,25 @@ public sealed partial class MainForm : Form
         BuildSendTab(_tabs.TabPages[2]);
         BuildContactsTab(_tabs.TabPages[3]);
         BuildGroupsTab(_tabs.TabPages[4]);
+        BuildMessageTabs(_tabs.TabPages[0], _tabs.TabPages[1]);
         BuildCampaignsTab(_tabs.TabPages[5]);
-        Controls.Add(_tabs);
+        BuildLogTab(_tabs.TabPages[6]);
+        _tabs.SelectedIndexChanged += async (_, _) =>
+        {
+            if (_tabs.SelectedIndex == 5) await Run(ReloadCampaigns);
+            else if (_tabs.SelectedIndex == 6) await Run(ReloadLog);
+        };
+        Controls.AddRange([_tabs, _status]);
         using (var g = CreateGraphics()) Theme.Apply(this, (int)g.DpiX);
+        _statusTimer.Tick += async (_, _) => await Quietly(PollStatus);
+        // The server logs the end of the session. A server that is gone by then has nowhere to log
+        // it, so the answer is neither waited on for long nor reported.
+        FormClosed += (_, _) => Task.Run(() => _api.Bye("Exit")).ContinueWith(_ => { }).Wait(TimeSpan.FromSeconds(3));
         Shown += async (_, _) =>
         {
+            await Quietly(_api.Hello);
+            _statusTimer.Start();
+            await Quietly(PollStatus);
             await Run(ReloadContacts);
             await Run(ReloadGroups);
             await Run(ReloadCampaigns);
@@ -176,10 +207,116 @@ public sealed partial class MainForm : Form
         UpdateCounter();
     }
 
+    private void BuildMessageTabs(TabPage inbox, TabPage outbox)
+    {
+        foreach (var list in new[] { _inbox, _outbox, _log }) list.Columns[0].Width = 140;
+        _inbox.Columns[3].Width = _outbox.Columns[3].Width = _log.Columns[6].Width = 520;
+        var reply = Command("Reply", (_, _) => { if (Selected<Message>(_inbox) is { } m) StartCompose(m.Number); });
+        inbox.Controls.AddRange([_inbox, Row(reply)]);
+        outbox.Controls.Add(_outbox);
+    }
+
     private void BuildCampaignsTab(TabPage tab)
     {
         _showSingles.CheckedChanged += async (_, _) => await Run(ReloadCampaigns);
-        tab.Controls.AddRange([_campaigns, Row(_showSingles)]);
+        _campaigns.DoubleClick += async (_, _) => await Run(ShowCampaign);
+        tab.Controls.AddRange([_campaigns, Row(Command("Refresh", async (_, _) => await Run(ReloadCampaigns)),
+            Command("Cancel campaign", async (_, _) => await Run(CancelCampaign)), _showSingles)]);
+    }
+
+    private void BuildLogTab(TabPage tab)
+    {
+        _logSearch.TextChanged += async (_, _) => await Run(ReloadLog);
+        var note = new Label { AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(12, 8, 0, 0),
+            Text = L.T("IP = the computer's network address as seen by the server. User and computer are reported by the app.") };
+        tab.Controls.AddRange([_log, Row(_logSearch, Command("Export to Excel…", (_, _) => ExportLog()), note)]);
+    }
+
+    // ---- status line, Inbox and Outbox ----
+
+    // The session calls and the status poll run unasked: a failure shows in the status line, not
+    // in a message box at every tick.
+    private async Task Quietly(Func<Task> action)
+    {
+        try { await action(); }
+        catch (ApiException e) { _status.Text = L.Server(e.Message); }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { _status.Text = Unreachable(e); }
+    }
+
+    private async Task PollStatus()
+    {
+        var s = await _api.Status();
+        _status.Text = string.Join("   ·   ", L.Server(s.Text), L.F("{0} contacts", Count(s.Contacts)),
+            s.QueuePending > 0 ? L.F("{0} waiting to send", Count(s.QueuePending)) : L.T("send queue empty"));
+        if (s.MaxVer > _lastVer) await ReloadMessages();
+    }
+
+    private async Task ReloadMessages()
+    {
+        var messages = await _api.Messages(_lastVer);
+        // A message of a campaign that this window has not seen yet needs the campaign's name.
+        if (messages.Any(m => m.CampaignId is { } id && !_campaignNames.ContainsKey(id))) await ReloadCampaigns();
+        foreach (var m in messages)
+        {
+            _lastVer = Math.Max(_lastVer, m.Ver);
+            string[] cells = m.Direction == "in" ? [m.Time, m.Number, m.Name, OneLine(m.Text)]
+                : [m.Time, m.Number, m.Name, OneLine(m.Text), L.State(m.Status), m.CampaignId is { } id ? L.CampaignName(_campaignNames.GetValueOrDefault(id, "")) : ""];
+            if (_messageRows.TryGetValue(m.Id, out var item))
+                for (var i = 0; i < cells.Length; i++) item.SubItems[i].Text = cells[i];
+            else
+            {
+                item = _messageRows[m.Id] = new ListViewItem(cells);
+                (m.Direction == "in" ? _inbox : _outbox).Items.Insert(0, item);
+            }
+            item.Tag = m;
+        }
+    }
+
+    // ---- Campaigns ----
+
+    private async Task CancelCampaign()
+    {
+        if (Selected<Campaign>(_campaigns) is not { } c) return;
+        if (!Confirm(L.F("Cancel \"{0}\"? {1} unsent message(s) will not be sent.", L.CampaignName(c.Name), c.Pending))) return;
+        await _api.CancelCampaign(c.Id);
+        await ReloadCampaigns();
+    }
+
+    private async Task ShowCampaign()
+    {
+        if (Selected<Campaign>(_campaigns) is not { } c) return;
+        var detail = await _api.CampaignDetail(c.Id);
+        var list = Details("Mobile", "Name", "Status", "Sent at", "Attempts", "Error");
+        foreach (var r in detail.Recipients)
+            list.Items.Add(new ListViewItem([r.Number, r.Name, L.State(r.Status), r.SentAt ?? "", r.Attempts.ToString(), r.Error ?? ""]));
+        var k = detail.Campaign;
+        ShowList(L.CampaignName(k.Name), string.Join("\n", $"{L.T("Created:")} {k.Created}", $"{L.T("Status:")} {L.State(k.Status)}",
+            $"{L.T("Started by:")} {k.CreatedBy}", $"{L.T("IP:")} {k.CreatedIp}", $"{L.T("Recipients:")} {k.Total}",
+            $"{L.T("Sent / failed / pending:")} {k.Sent} / {k.Failed} / {k.Pending}", $"{L.T("Message:")} {k.Text}"), list);
+    }
+
+    // ---- Log ----
+
+    private async Task ReloadLog()
+    {
+        _logRows = await _api.Audit(_logSearch.Text.Trim());
+        _log.BeginUpdate();
+        _log.Items.Clear();
+        foreach (var a in _logRows)
+            _log.Items.Add(new ListViewItem([a.Ts, a.User, a.Machine, a.Ip, a.App, L.Action(a.Action), L.AuditDetails(a.Details)]));
+        _log.EndUpdate();
+    }
+
+    private void ExportLog()
+    {
+        using var dialog = new SaveFileDialog { Filter = L.T("Excel workbook") + " (*.xlsx)|*.xlsx", DefaultExt = "xlsx" };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        try
+        {
+            AuditExport.Write(dialog.FileName, _logRows, _logSearch.Text.Trim());
+            Info(L.F("Exported {0} log entries to\n{1}", _logRows.Count, dialog.FileName));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Info(L.F("Could not save the file: {0}", e.Message)); }
     }
 
     // ---- helpers ----

@@ -63,5 +63,8 @@ public class FilterTests
         ui.Form.Show();
         ui.Until(() => ui.Messages.Count == 3);
         Assert.All(ui.Messages, m => Assert.StartsWith("Cannot reach the SMS server at http://127.0.0.1:9/: ", m));
+        // The status line says so too, without a message box of its own.
+        ui.Until(() => ui.Get<Label>("_status").Text.StartsWith("Cannot reach the SMS server at http://127.0.0.1:9/: "));
+        Assert.Equal(3, ui.Messages.Count);
     }
 }

@@ -18,7 +18,7 @@ public sealed class Ui : IDisposable
     public List<string> Messages { get; } = [];
     /// <summary>What OK/Cancel questions are answered.</summary>
     public bool Confirm { get; set; } = true;
-    /// <summary>Answers to the text prompts, in order; null cancels one.</summary>
+    /// <summary>Answers to the text prompts and the save dialog, in order; null cancels one.</summary>
     public Queue<string?> Answers { get; } = new();
     /// <summary>The other dialogs the form opened (purchases, campaign detail), read before they are closed.</summary>
     public List<Dialog> Dialogs { get; } = [];
@@ -51,11 +51,12 @@ public sealed class Ui : IDisposable
                 var buttons = (MessageBoxButtons)f.GetType().GetField("msgbox_buttons", Any)!.GetValue(f)!;
                 f.DialogResult = buttons == MessageBoxButtons.OK || Confirm ? DialogResult.OK : DialogResult.Cancel;
             }
-            else if (f.AcceptButton is not null)
+            else if (f.AcceptButton is Button ok)
             {
-                var answer = Answers.Dequeue();
-                if (answer is not null) All<TextBox>(f).First().Text = answer;
-                f.DialogResult = answer is null ? DialogResult.Cancel : DialogResult.OK;
+                // A prompt, or the save dialog: the answer goes into its text or file name box.
+                if (Answers.Dequeue() is not { } answer) { f.DialogResult = DialogResult.Cancel; continue; }
+                All<Control>(f).First(c => c is TextBox or ComboBox { DropDownStyle: ComboBoxStyle.DropDown }).Text = answer;
+                Click(ok);
             }
             else if (f.Modal)
             {
@@ -72,10 +73,11 @@ public sealed class Ui : IDisposable
     /// <summary>Clicks the form's button with this text, as the user would, and pumps until the condition holds.</summary>
     public void Press(string text, Func<bool> until)
     {
-        var button = All<Button>(Form).First(b => b.Text == text);
-        typeof(Control).GetMethod("OnClick", Any)!.Invoke(button, [EventArgs.Empty]);
+        Click(All<Button>(Form).First(b => b.Text == text));
         Until(until);
     }
+
+    public static void Click(Control control) => typeof(Control).GetMethod("OnClick", Any)!.Invoke(control, [EventArgs.Empty]);
 
     public T Get<T>(string field) => (T)typeof(MainForm).GetField(field, Any)!.GetValue(Form)!;
 
@@ -95,6 +97,12 @@ public sealed class Ui : IDisposable
     {
         Until(() => task.IsCompleted);
         task.GetAwaiter().GetResult();
+    }
+
+    public T Wait<T>(Task<T> task)
+    {
+        Until(() => task.IsCompleted);
+        return task.GetAwaiter().GetResult();
     }
 
     /// <summary>Pumps the message loop for a while, for work that leaves nothing to wait on.</summary>
