@@ -129,7 +129,13 @@ public sealed partial class MainForm : Form
         foreach (var box in FilterBoxes) box.Changed += OnRequery;
         _pFamily.Changed += OnReloadPurchaseFacets;
         _pSubfamily.Changed += OnReloadPurchaseFacets;
-        foreach (var d in DateBoxes) d.ValueChanged += OnRequery;
+        foreach (var d in DateBoxes)
+        {
+            d.ValueChanged += OnRequery;
+            // Mono raises no ValueChanged when the box's check is ticked or cleared, only when the
+            // date changes; the click that toggles it requeries too.
+            d.MouseUp += OnRequery;
+        }
         _cSearch.TextChanged += OnRequery;
         _minTotal.TextChanged += OnRequery;
         _fErpActive.CheckedChanged += OnRequery;
