@@ -9,6 +9,8 @@ public sealed partial class MainForm : Form
 {
     private readonly Api _api;
     private readonly bl _bl;
+    // The screen's DPI, which Mono's Control does not report; read once from the window's graphics.
+    private readonly int _dpi;
     private readonly TabControl _tabs = new() { Dock = DockStyle.Fill };
 
     // Contacts
@@ -108,7 +110,8 @@ public sealed partial class MainForm : Form
             else if (_tabs.SelectedIndex == 6) await Run(ReloadLog);
         };
         Controls.AddRange([_tabs, _status]);
-        using (var g = CreateGraphics()) Theme.Apply(this, (int)g.DpiX);
+        using (var g = CreateGraphics()) _dpi = (int)g.DpiX;
+        Theme.Apply(this, _dpi);
         _statusTimer.Tick += async (_, _) => await Quietly(PollStatus);
         // The server logs the end of the session. A server that is gone by then has nowhere to log
         // it, so the answer is neither waited on for long nor reported.
@@ -245,8 +248,7 @@ public sealed partial class MainForm : Form
     private async Task Quietly(Func<Task> action)
     {
         try { await action(); }
-        catch (ApiException e) { _status.Text = L.Server(e.Message); }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { _status.Text = Unreachable(e); }
+        catch (Exception e) when (Failure(e) is { } text) { _status.Text = text; }
     }
 
     private async Task PollStatus()
@@ -367,12 +369,17 @@ public sealed partial class MainForm : Form
         // Every action goes through here, so a refusal from the server or a lost connection ends
         // in a message rather than in an unhandled exception.
         try { await action(); }
-        catch (ApiException e) { Info(L.Server(e.Message)); }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { Info(Unreachable(e)); }
+        catch (Exception e) when (Failure(e) is { } text) { Info(text); }
     }
 
-    private string Unreachable(Exception e) =>
-        L.F("Cannot reach the SMS server at {0}: {1}", _api.BaseAddress, e.GetBaseException().Message);
+    // What the user is told of a server's refusal or of a server that cannot be reached; null for
+    // any other exception, which is left to fail.
+    private string? Failure(Exception e) => e switch
+    {
+        ApiException => L.Server(e.Message),
+        HttpRequestException or TaskCanceledException => L.F("Cannot reach the SMS server at {0}: {1}", _api.BaseAddress, e.GetBaseException().Message),
+        _ => null
+    };
 
     private void Info(string text) => MessageBox.Show(this, text, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
 
@@ -393,7 +400,7 @@ public sealed partial class MainForm : Form
         dialog.Controls.AddRange([new Label { Text = label, Location = new Point(12, 12), AutoSize = true }, box, ok, cancel]);
         dialog.AcceptButton = ok;
         dialog.CancelButton = cancel;
-        Theme.Apply(dialog, 96);
+        Theme.Apply(dialog, _dpi);
         return dialog.ShowDialog(this) == DialogResult.OK ? box.Text.Trim() : null;
     }
 
@@ -470,7 +477,7 @@ public sealed partial class MainForm : Form
         var buttons = Row(close);
         buttons.Dock = DockStyle.Bottom;
         dialog.Controls.AddRange([list, buttons, top]);
-        Theme.Apply(dialog, 96);
+        Theme.Apply(dialog, _dpi);
         dialog.ShowDialog(this);
     }
 }

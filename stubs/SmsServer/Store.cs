@@ -127,9 +127,11 @@ public sealed class Store(string erpFile)
     private static bool Contains(string? text, string query) =>
         Greek.IndexOf(text ?? "", query, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0;
 
-    private static string Field(Contact c, string key) =>
-        typeof(Contact).GetProperty(key, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-            ?.GetValue(c)?.ToString() ?? "";
+    // A contact's property by the camelCase key the client sends.
+    private static System.Reflection.PropertyInfo? Property(string key) =>
+        typeof(Contact).GetProperty(key, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+
+    private static string Field(Contact c, string key) => Property(key)?.GetValue(c)?.ToString() ?? "";
 
     // A multi-valued pick holds its values one per line; null or empty is no condition.
     private static bool AnyOf(string? picks, string? value) =>
@@ -242,11 +244,10 @@ public sealed class Store(string erpFile)
     public object Search(ContactFilter f, int limit, int offset, string? sort, bool desc)
     {
         var all = Find(f);
-        var key = string.IsNullOrEmpty(sort) ? "name" : sort;
+        var property = Property(string.IsNullOrEmpty(sort) ? "name" : sort);
         var comparer = Comparer<object>.Create((a, b) => a is string x && b is string y
             ? Greek.Compare(x, y, CompareOptions.IgnoreCase) : Comparer<object>.Default.Compare(a, b));
-        var sorted = all.OrderBy(c => typeof(Contact).GetProperty(key, System.Reflection.BindingFlags.IgnoreCase
-            | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)?.GetValue(c) ?? "", comparer).ThenBy(c => c.Id).ToList();
+        var sorted = all.OrderBy(c => property?.GetValue(c) ?? "", comparer).ThenBy(c => c.Id).ToList();
         if (desc) sorted.Reverse();
         return new { total = all.Count, items = sorted.Skip(offset).Take(limit).ToList() };
     }
