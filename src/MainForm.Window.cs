@@ -98,10 +98,10 @@ public sealed partial class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         foreach (var key in new[] { "Inbox", "Outbox", "Send SMS", "Contacts", "Groups", "Campaigns", "Log" })
             _tabs.TabPages.Add(L.T(key));
+        BuildMessageTabs(_tabs.TabPages[0], _tabs.TabPages[1]);
         BuildSendTab(_tabs.TabPages[2]);
         BuildContactsTab(_tabs.TabPages[3]);
         BuildGroupsTab(_tabs.TabPages[4]);
-        BuildMessageTabs(_tabs.TabPages[0], _tabs.TabPages[1]);
         BuildCampaignsTab(_tabs.TabPages[5]);
         BuildLogTab(_tabs.TabPages[6]);
         _tabs.SelectedIndexChanged += async (_, _) =>
