@@ -176,15 +176,16 @@ public sealed class Store(string erpFile)
                     if (number is null) continue;
                     var fresh = row.Deserialize<Contact>(Web)!;
                     var old = _contacts.Find(c => c.Number == number);
+                    // A mobile met again later in the same file is neither new nor updated twice.
+                    var firstInFile = found.Add(number);
                     if (old is null) { fresh.Id = NextId(); fresh.FirstSeen = Now(); _contacts.Add(fresh); inserted++; }
                     else
                     {
                         fresh.Id = old.Id;
                         fresh.FirstSeen = old.FirstSeen;
                         _contacts[_contacts.IndexOf(old)] = fresh;
-                        if (found.Add(number)) updated++;
+                        if (firstInFile) updated++;
                     }
-                    found.Add(number);
                     fresh.Number = number;
                     fresh.Source = "erp";
                     fresh.Origin = "ERP " + fresh.Code;
