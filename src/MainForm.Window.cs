@@ -361,6 +361,9 @@ public sealed partial class MainForm : Form
     {
         var list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false };
         foreach (var key in keys) list.Columns.Add(L.T(key), 110);
+        // Mono's ListView hides the header of a details list whose rows change while it is hidden, and
+        // does not show it again; an update cycle when it is shown brings it back.
+        list.VisibleChanged += (_, _) => { if (list.Visible) { list.BeginUpdate(); list.EndUpdate(); } };
         return list;
     }
 
