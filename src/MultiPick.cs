@@ -97,6 +97,8 @@ public sealed class MultiPick : Control
   g.FillPolygon(arrow, [new Point(x - h, cy - h / 2), new Point(x + h + 1, cy - h / 2), new Point(x, cy + h / 2 + 1)]);
  }
 
+ // The tooltip is a component of its own, not a child control, so it is released here.
+ protected override void Dispose(bool disposing) { if (disposing) _tip.Dispose(); base.Dispose(disposing); }
  protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
  protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
  protected override void OnClick(EventArgs e) { base.OnClick(e); Focus(); Open(); }
@@ -143,7 +145,7 @@ public sealed class MultiPick : Control
   };
   var body = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new(available(8)) };
   TextBox search = new() { Dock = DockStyle.Top, PlaceholderText = L.T("search") };
-  CheckBox all = new() { Dock = DockStyle.Top, Text = L.T("(Select all)"), AutoSize = false, Height = available(28), ThreeState = false };
+  CheckBox all = new() { Dock = DockStyle.Top, Text = L.T("(Select all)"), AutoSize = false, Height = available(28), ThreeState = false, AutoCheck = false };
   CheckedListBox list = new() { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
   var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = new(0, available(6), 0, 0) };
   var okBtn = new Button { Text = "OK", Width = available(80), Tag = "primary" };
@@ -191,9 +193,10 @@ public sealed class MultiPick : Control
    f.BeginInvoke(SyncAll);
   };
   // An indeterminate header means "some are checked" either way, so the first click checks all.
+  // The header does not tick itself, so the click reads the state from before it.
   all.Click += (_, _) =>
   {
-   var check = all.CheckState != CheckState.Unchecked;
+   var check = all.CheckState != CheckState.Checked;
    if (all.CheckState == CheckState.Indeterminate) { all.CheckState = CheckState.Checked; check = true; }
    filling = true;
    list.BeginUpdate();
