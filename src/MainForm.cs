@@ -48,10 +48,10 @@ public sealed partial class MainForm : Form
         var fields = FieldBoxes.Where(f => FilterValue(f.Box) is not null).ToDictionary(f => f.Key, f => FilterValue(f.Box)!);
         var bought = new PurchaseFilter(FilterValue(_pFamily), FilterValue(_pSubfamily), FilterValue(_pCategory), FilterValue(_pBrand), FilterValue(_pStore), DateValue(_pFrom), DateValue(_pTo), FilterValue(_pRange));
         var notBought = FilterValue(_nFamily) is { } nf ? new PurchaseFilter(nf, null, null, null, null, null, null, null) : null;
-        // Accepts both a comma and a dot as the decimal mark: "1.500,5" fails to parse and sets no
-        // minimum, while "150,5" becomes 150.5. Any text that does not parse also leaves the
-        // minimum off.
-        decimal? minTotal = decimal.TryParse(_minTotal.Text.Trim().Replace(',', '.'),
+        // Accepts both a comma and a dot as the decimal mark, and takes a mark followed by exactly
+        // three digits as a thousands mark: "1.500" and "1,500" become 1500, "1.500,5" becomes
+        // 1500.5 and "150,5" becomes 150.5. Any text that does not parse leaves the minimum off.
+        decimal? minTotal = decimal.TryParse(System.Text.RegularExpressions.Regex.Replace(_minTotal.Text.Trim(), @"[.,](?=\d{3}([.,]|$))", "").Replace(',', '.'),
             System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var m) ? m : null;
         return new ContactFilter(
             _cSearch.Text.Trim(),

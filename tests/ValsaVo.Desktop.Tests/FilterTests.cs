@@ -45,11 +45,13 @@ public class FilterTests
         Assert.Equal("Νίκος · Αθήνα / Βόλος · GDPR signed · bought Ψυγεία · did not buy Κλιματιστικά · last purchase 05/03/2024– · spent ≥ 150 €",
             ui.Call("DescribeFilter"));
 
-        // A comma is a decimal mark; text with a thousands mark does not parse and sets no minimum.
+        // A comma is a decimal mark; a mark before three digits groups thousands.
         ui.Get<TextBox>("_minTotal").Text = "150,5";
         Assert.Equal(150.5m, ((ContactFilter)ui.Call("CurrentFilter")!).MinTotal);
+        ui.Get<TextBox>("_minTotal").Text = "1.500";
+        Assert.Equal(1500m, ((ContactFilter)ui.Call("CurrentFilter")!).MinTotal);
         ui.Get<TextBox>("_minTotal").Text = "1.500,5";
-        Assert.Null(((ContactFilter)ui.Call("CurrentFilter")!).MinTotal);
+        Assert.Equal(1500.5m, ((ContactFilter)ui.Call("CurrentFilter")!).MinTotal);
 
         // Clear filters puts every box back, active-in-ERP on.
         ui.Call("OnResetFilters", null, EventArgs.Empty);
