@@ -74,6 +74,7 @@ public sealed partial class MainForm : Form
         var parts = new List<string>();
         if (!string.IsNullOrEmpty(f.Search)) parts.Add(f.Search);
         if (f.Fields is not null) parts.AddRange(f.Fields.Values.Select(Many));
+        if (f.Source is { } source) parts.Add(L.T("Source:") + " " + L.T(source == "erp" ? "ERP" : "Manual"));
         if (f.Gdpr is { } gdpr) parts.Add(L.T(gdpr ? "GDPR signed" : "no GDPR form"));
         if (f.Bought is { } bought) parts.Add(L.T("bought") + " " + string.Join(" ",
             new[] { bought.Family, bought.Subfamily, bought.Category, bought.Brand, bought.Range, bought.Store }.Where(x => x is not null).Select(x => Many(x!)))

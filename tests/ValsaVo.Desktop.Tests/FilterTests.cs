@@ -42,7 +42,7 @@ public class FilterTests
         Assert.Equal(("2024-03-05", null, 150m), (f.LastPurchaseFrom, f.LastPurchaseTo, f.MinTotal));
         Assert.Equal(new PurchaseFilter("Ψυγεία"), f.Bought);
         Assert.Equal(new PurchaseFilter("Κλιματιστικά"), f.NotBought);
-        Assert.Equal("Νίκος · Αθήνα / Βόλος · GDPR signed · bought Ψυγεία · did not buy Κλιματιστικά · last purchase 05/03/2024– · spent ≥ 150 €",
+        Assert.Equal("Νίκος · Αθήνα / Βόλος · Source: Manual · GDPR signed · bought Ψυγεία · did not buy Κλιματιστικά · last purchase 05/03/2024– · spent ≥ 150 €",
             ui.Call("DescribeFilter"));
 
         // A comma is a decimal mark; a mark before three digits groups thousands.
