@@ -131,8 +131,12 @@ public sealed partial class MainForm : Form
         _refillingFacets = true;
         try
         {
-            Refill(_pSubfamily, f.GetValueOrDefault("subfamily"));
-            Refill(_pCategory, f.GetValueOrDefault("category"));
+            // A reply for a pair that has changed since is stale: the newer call refills these two.
+            if (family == _facetFamily && sub == _facetSubfamily)
+            {
+                Refill(_pSubfamily, f.GetValueOrDefault("subfamily"));
+                Refill(_pCategory, f.GetValueOrDefault("category"));
+            }
             // The top level and the boxes outside the hierarchy are refilled only on a full
             // reload, on both the buy filter and the did-not-buy rule: what is ticked there has to stay findable.
             if (!narrowOnly)
