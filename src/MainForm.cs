@@ -257,6 +257,8 @@ public sealed partial class MainForm : Form
         _members.Items.Clear();
         if (_groupList.SelectedItem is not Group g) { _gCount.Text = ""; return; }
         var members = await _api.Members(g.Id);
+        // Another group was picked while this one loaded; its own load fills the list.
+        if ((_groupList.SelectedItem as Group)?.Id != g.Id) return;
         _members.BeginUpdate();
         foreach (var c in members)
             _members.Items.Add(new ListViewItem([c.Name, c.Number, c.CustomerType, c.City, Date(c.LastPurchase), c.Afm]) { Tag = c, ForeColor = c.Active ? SystemColors.WindowText : SystemColors.GrayText });
