@@ -2,24 +2,24 @@ namespace ValsaVo.Desktop;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class bl
+    private sealed partial class ContactTabHandlers
     {
         internal async void OnPurchasesClick(object? sender, EventArgs e)
         {
-            await tm.Run(tm.ShowPurchases);
+            await form.Run(form.ShowPurchases);
         }
 
         internal async Task GoToPage(int index)
         {
             // Clamp into 0..PageCount-1; with a PageCount of 0 the upper bound is -1, which
             // Math.Clamp rejects by throwing.
-            index = Math.Clamp(index, 0, tm.PageCount - 1);
+            index = Math.Clamp(index, 0, form.PageCount - 1);
             // Navigating to the page already shown skips the reload.
-            if (index == tm._cPageIndex) {
+            if (index == form._cPageIndex) {
                 return;
             }
-            tm._cPageIndex = index;
-            await tm.Run(tm.ReloadContacts);
+            form._cPageIndex = index;
+            await form.Run(form.ReloadContacts);
         }
     }
 
@@ -123,24 +123,24 @@ public sealed partial class MainForm : Form
     private sealed class ColumnSortClick
     {
         public int column;
-        public bl owner = null!;
+        public ContactTabHandlers owner = null!;
 
         /// <summary>Click to sort; click again to flip. Back to page 1.</summary>
         internal async void OnClick()
         {
             // A click on the current sort column flips the direction; a click on any other column
             // starts ascending, because the comparison is read before the column is overwritten.
-            owner.tm._cSortDesc = column == owner.tm._cSortColumn && !owner.tm._cSortDesc;
-            owner.tm._cSortColumn = column;
+            owner.form._cSortDesc = column == owner.form._cSortColumn && !owner.form._cSortDesc;
+            owner.form._cSortColumn = column;
             // Return to the first page so the new order is shown from its start rather than from a
             // page index chosen under the old order.
-            owner.tm._cPageIndex = 0;
-            owner.tm.ShowSortArrow();
-            await owner.tm.Run(owner.tm.ReloadContacts);
+            owner.form._cPageIndex = 0;
+            owner.form.ShowSortArrow();
+            await owner.form.Run(owner.form.ReloadContacts);
         }
     }
 
-    private sealed partial class bu
+    private sealed partial class GroupMenuAction
     {
         public MainForm form = null!;
         public Func<Group, Task>? act;

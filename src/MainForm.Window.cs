@@ -8,7 +8,7 @@ namespace ValsaVo.Desktop;
 public sealed partial class MainForm : Form
 {
     private readonly Api _api;
-    private readonly bl _bl;
+    private readonly ContactTabHandlers _contactHandlers;
     // The screen's DPI, which Mono's Control does not report; read once from the window's graphics.
     private readonly int _dpi;
     private readonly TabControl _tabs = new() { Dock = DockStyle.Fill };
@@ -89,7 +89,7 @@ public sealed partial class MainForm : Form
     public MainForm(Api api)
     {
         _api = api;
-        _bl = new bl { tm = this };
+        _contactHandlers = new ContactTabHandlers { form = this };
         Text = "ValsaVo";
         // Set before the controls are added: Mono sizes a list's header for the font it has when
         // first shown, and the list on the first tab would otherwise lose its header.
@@ -151,7 +151,7 @@ public sealed partial class MainForm : Form
         _contacts.RetrieveVirtualItem += OnRetrieveContactItem;
         _contacts.SelectedIndexChanged += OnContactSelectionChanged;
         _contacts.VirtualItemsSelectionRangeChanged += OnContactRangeSelectionChanged;
-        _contacts.ColumnClick += (_, e) => new ColumnSortClick { column = e.Column, owner = _bl }.OnClick();
+        _contacts.ColumnClick += (_, e) => new ColumnSortClick { column = e.Column, owner = _contactHandlers }.OnClick();
         ShowSortArrow();
 
         _cFirst.Click += OnFirst;
@@ -434,11 +434,11 @@ public sealed partial class MainForm : Form
 
     private int PageCount => Math.Max(1, (_contactTotal + _cPageSize - 1) / _cPageSize);
 
-    private Task GoPage(int index) => _bl.GoToPage(index);
+    private Task GoPage(int index) => _contactHandlers.GoToPage(index);
 
-    private sealed partial class bl
+    private sealed partial class ContactTabHandlers
     {
-        public MainForm tm = null!;
+        public MainForm form = null!;
     }
 
     // The groups as a drop-down under the button: a group runs the action on it, "New group…"
