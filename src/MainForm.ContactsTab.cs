@@ -5,15 +5,15 @@ public sealed partial class MainForm : Form
     Button toGroup = null!;
     Button allToGroup = null!;
 
-    async void OnImportContacts(object? a, EventArgs b) => await Run(ImportContacts);
+    async void OnImportContacts(object? s, EventArgs e) => await Run(ImportContacts);
 
-    async void OnAddContact(object? a, EventArgs b) => await Run(AddContact);
+    async void OnAddContact(object? s, EventArgs e) => await Run(AddContact);
 
-    async void OnDeleteContacts(object? a, EventArgs b) => await Run(DeleteContacts);
+    async void OnDeleteContacts(object? s, EventArgs e) => await Run(DeleteContacts);
 
-    async void OnEditContact(object? a, EventArgs b) => await Run(EditContact);
+    async void OnEditContact(object? s, EventArgs e) => await Run(EditContact);
 
-    async void OnFilterCampaign(object? a, EventArgs b) => await Run(StartFilterCampaign);
+    async void OnFilterCampaign(object? s, EventArgs e) => await Run(StartFilterCampaign);
 
     void OnRequery(object? s, EventArgs e) => Requery();
 
@@ -67,13 +67,13 @@ public sealed partial class MainForm : Form
 
     void OnContactRangeSelectionChanged(object? s, ListViewVirtualItemsSelectionRangeChangedEventArgs e) => UpdateContactFooter();
 
-    async void OnFirst(object? a, EventArgs b) => await GoPage(0);
-    async void OnPrev(object? a, EventArgs b) => await GoPage(_cPageIndex - 1);
-    async void OnNext(object? a, EventArgs b) => await GoPage(_cPageIndex + 1);
-    async void OnLast(object? a, EventArgs b) => await GoPage(PageCount - 1);
+    async void OnFirst(object? s, EventArgs e) => await GoPage(0);
+    async void OnPrev(object? s, EventArgs e) => await GoPage(_cPageIndex - 1);
+    async void OnNext(object? s, EventArgs e) => await GoPage(_cPageIndex + 1);
+    async void OnLast(object? s, EventArgs e) => await GoPage(PageCount - 1);
     /// <summary>
     /// While _cPaging is set the page box is being changed by code, so this handler ignores that
     /// change. The box counts pages from 1, and GoPage counts from 0.
     /// </summary>
-    async void OnPageBoxChanged(object? a, EventArgs b) { if (!_cPaging) await GoPage((int)_cPageBox.Value - 1); }
+    async void OnPageBoxChanged(object? s, EventArgs e) { if (!_cPaging) await GoPage((int)_cPageBox.Value - 1); }
 }
