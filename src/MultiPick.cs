@@ -131,7 +131,7 @@ public sealed class MultiPick : Control
  {
   // At 144 DPI the scale is 1.5, so the 340 px minimum width becomes 510.
   var scale = DeviceDpi / 96f;
-  int available(int v) => (int)(v * scale);
+  int Scaled(int v) => (int)(v * scale);
 
   // Working copy committed on OK; clicking away discards, like a dropdown closing.
   var work = _sel.Count == 0 ? _items.ToHashSet(StringComparer.Ordinal) : new HashSet<string>(_sel, StringComparer.Ordinal);
@@ -140,21 +140,21 @@ public sealed class MultiPick : Control
   {
    FormBorderStyle = FormBorderStyle.None, ShowInTaskbar = false,
    StartPosition = FormStartPosition.Manual, KeyPreview = true,
-   Size = new(Math.Max(Width, available(340)), available(420)), Font = Font,
+   Size = new(Math.Max(Width, Scaled(340)), Scaled(420)), Font = Font,
    BackColor = Theme.Border, Padding = new(1),
   };
-  var body = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new(available(8)) };
+  var body = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new(Scaled(8)) };
   TextBox search = new() { Dock = DockStyle.Top, PlaceholderText = L.T("search") };
-  CheckBox all = new() { Dock = DockStyle.Top, Text = L.T("(Select all)"), AutoSize = false, Height = available(28), ThreeState = false, AutoCheck = false };
+  CheckBox all = new() { Dock = DockStyle.Top, Text = L.T("(Select all)"), AutoSize = false, Height = Scaled(28), ThreeState = false, AutoCheck = false };
   CheckedListBox list = new() { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
-  var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = new(0, available(6), 0, 0) };
-  var okBtn = new Button { Text = "OK", Width = available(80), Tag = "primary" };
-  var cancel = new Button { Text = L.T("Cancel"), Width = available(80) };
+  var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = new(0, Scaled(6), 0, 0) };
+  var okBtn = new Button { Text = "OK", Width = Scaled(80), Tag = "primary" };
+  var cancel = new Button { Text = L.T("Cancel"), Width = Scaled(80) };
   var clear = new Button { Text = L.T("Clear filter"), AutoSize = true, Enabled = _sel.Count > 0 };
   buttons.Controls.AddRange([cancel, okBtn, clear]);
   // Docking lays out from the last control added, so search goes at the top, then the spacer and
   // header, and the list fills what remains.
-  body.Controls.AddRange([list, all, new Panel { Dock = DockStyle.Top, Height = available(6) }, search, buttons]);
+  body.Controls.AddRange([list, all, new Panel { Dock = DockStyle.Top, Height = Scaled(6) }, search, buttons]);
   f.Controls.Add(body);
   Theme.Apply(f, DeviceDpi);
 
