@@ -423,8 +423,6 @@ public sealed partial class MainForm : Form
 
     private static string OneLine(string text) => string.Join(" ", text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
 
-    private static Color Accent => Theme.Accent;
-
     // Mono's list has no sort glyph, so the sorted column's header carries an arrow.
     private void ShowSortArrow()
     {
@@ -455,7 +453,7 @@ public sealed partial class MainForm : Form
     // The purchase lines of the one selected contact, in a dialog.
     private async Task ShowPurchases()
     {
-        if (SelectedContacts() is [var c]) { } else { Info(L.T("Select one contact.")); return; }
+        if (SelectedContacts() is not [var c]) { Info(L.T("Select one contact.")); return; }
         var lines = await _api.Purchases(c.Id);
         var list = Details("Family", "Sub-family", "Category", "Brand", "Range", "Store", "First", "Last", "Receipts", "Amount €");
         foreach (var p in lines)

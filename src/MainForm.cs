@@ -282,7 +282,7 @@ public sealed partial class MainForm : Form
         {
             var item = new ListViewItem([c.Id.ToString(), c.Created, L.CampaignName(c.Name), L.State(c.Status),
                 c.Total.ToString(), c.Sent.ToString(), c.Failed.ToString(), c.Pending.ToString(), c.CreatedBy, c.CreatedIp, OneLine(c.Text)]) { Tag = c };
-            if (c.Status == "running") item.ForeColor = Accent;
+            if (c.Status == "running") item.ForeColor = Theme.Accent;
             _campaigns.Items.Add(item);
             if (c.Id == sel) item.Selected = true;
         }
@@ -316,7 +316,7 @@ public sealed partial class MainForm : Form
     {
         var text = _text.Text.Trim();
         if (text.Length == 0) { Info(L.T("Type a message first.")); return; }
-        var parts = SmsText.Measure(text).Item2;
+        var parts = SmsText.Measure(text).Parts;
 
         if (_toOne.Checked)
         {
@@ -428,7 +428,7 @@ public sealed partial class MainForm : Form
     private async Task EditContact()
     {
         // Exactly one selected contact is required; the pattern both checks the count and binds c.
-        if (SelectedContacts() is [var c]) { } else { Info(L.T("Select one contact.")); return; }
+        if (SelectedContacts() is not [var c]) { Info(L.T("Select one contact.")); return; }
         if (c.Source != "manual") { Info(L.T("This contact comes from the ERP. Changes to ERP contacts are made in the ERP.")); return; }
 
         var raw = Prompt(L.T("Edit contact"), L.T("Mobile number (69…):"), c.Number);
