@@ -36,7 +36,7 @@ public sealed partial class MainForm : Form
         _cDebounce.Start();
     }
 
-    private static string? FilterValue(MultiPick cb) => cb.Value;
+    private static string? FilterValue(MultiPick box) => box.Value;
     /// <summary>
     /// An unchecked picker means no bound on that side; a checked one gives an ISO date such as
     /// 2024-03-05.
@@ -98,8 +98,8 @@ public sealed partial class MainForm : Form
         DateTime.TryParseExact(iso, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var d) ? d.ToString("dd/MM/yyyy") : iso ?? "";
 
     // Gives the box the facet's values; a facet that is missing empties the box.
-    private static void Refill(MultiPick cb, IEnumerable<Facet> values) =>
-        cb.SetItems((values ?? []).Select(f => f.Value));
+    private static void Refill(MultiPick box, IEnumerable<Facet> values) =>
+        box.SetItems((values ?? []).Select(f => f.Value));
 
     private async Task ReloadFacets()
     {
