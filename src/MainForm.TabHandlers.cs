@@ -4,6 +4,8 @@ public sealed partial class MainForm : Form
 {
     private sealed partial class ContactTabHandlers
     {
+        public MainForm form = null!;
+
         internal async void OnPurchasesClick(object? sender, EventArgs e)
         {
             await form.Run(form.ShowPurchases);

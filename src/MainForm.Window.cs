@@ -434,11 +434,6 @@ public sealed partial class MainForm : Form
 
     private Task GoPage(int index) => _contactHandlers.GoToPage(index);
 
-    private sealed partial class ContactTabHandlers
-    {
-        public MainForm form = null!;
-    }
-
     // The groups as a drop-down under the button: a group runs the action on it, "New group…"
     // creates one first.
     private void GroupMenu(Button button, Func<Group, Task> act)
